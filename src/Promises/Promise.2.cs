@@ -1,0 +1,83 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace RocketHelpers.Promises
+{
+    public class Promise<TResult> : IPromise<TResult>
+    {
+        private CancellationTokenSource _cancellationTokenSource;
+        private Task<TResult> _task;
+
+        private Promise(Func<CancellationToken, TResult> executor, PromiseOptions options)
+        {
+            _cancellationTokenSource = new CancellationTokenSource();
+            _task = new Task<TResult>(() => executor(_cancellationTokenSource.Token), _cancellationTokenSource.Token,
+                (TaskCreationOptions) options);
+            Finally(() => _cancellationTokenSource.Dispose());
+        }
+
+        public static Promise<TResult> Start(Func<TResult> executor) => Start(executor, PromiseOptions.None);
+
+        public static Promise<TResult> Start(Func<TResult> executor, PromiseOptions options) =>
+            Start(token => executor(), options);
+
+        public static Promise<TResult> Start(Func<CancellationToken, TResult> executor) =>
+            Start(executor, PromiseOptions.None);
+
+        public static Promise<TResult> Start(Func<CancellationToken, TResult> executor, PromiseOptions options)
+        {
+            var promise = new Promise<TResult>(executor, options);
+            promise._task.Start();
+            return promise;
+        }
+
+
+        public IPromise<TResult> Cancelled(Action executor)
+        {
+            _task.ContinueWith(t =>
+            {
+                if (t.Status == TaskStatus.Canceled) executor();
+            });
+            return this;
+        }
+
+        public IPromise<TResult> Then(Action<TResult> executor)
+        {
+            _task.ContinueWith(t =>
+            {
+                if (t.Status == TaskStatus.RanToCompletion) executor(t.Result);
+            });
+            return this;
+        }
+
+        public IPromise<TResult> Catch(Action<Exception> executor)
+        {
+            _task.ContinueWith(t =>
+            {
+                if (t.Status == TaskStatus.Faulted) executor(t.Exception);
+            });
+            return this;
+        }
+
+        public IPromise<TResult> Finally(Action executor)
+        {
+            _task.ContinueWith(t => executor());
+            return this;
+        }
+
+        public IPromise<TResult> TryCancel()
+        {
+            _cancellationTokenSource.Cancel();
+            return this;
+        }
+
+        public override int GetHashCode() => _task.GetHashCode();
+
+        public override bool Equals(object obj)
+        {
+            if (!(obj is Promise<TResult> data)) return false;
+            return _task.Equals(data._task);
+        }
+    }
+}
