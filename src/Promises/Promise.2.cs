@@ -8,13 +8,15 @@ namespace RocketHelpers.Promises
     {
         private CancellationTokenSource _cancellationTokenSource;
         private Task<TResult> _task;
+        private Task _last;
 
         private Promise(Func<CancellationToken, TResult> executor, PromiseOptions options)
         {
             _cancellationTokenSource = new CancellationTokenSource();
             _task = new Task<TResult>(() => executor(_cancellationTokenSource.Token), _cancellationTokenSource.Token,
                 (TaskCreationOptions) options);
-            Finally(() => _cancellationTokenSource.Dispose());
+            _last = _task;
+            Finally(() => Interlocked.Exchange(ref _cancellationTokenSource, null).Dispose());
         }
 
         public static Promise<TResult> Start(Func<TResult> executor) => Start(executor, PromiseOptions.None);
@@ -35,40 +37,40 @@ namespace RocketHelpers.Promises
 
         public IPromise<TResult> Cancelled(Action executor)
         {
-            _task.ContinueWith(t =>
+            _last = _last.ContinueWith(t =>
             {
-                if (t.Status == TaskStatus.Canceled) executor();
+                if (_task.Status == TaskStatus.Canceled) executor();
             });
             return this;
         }
 
         public IPromise<TResult> Then(Action<TResult> executor)
         {
-            _task.ContinueWith(t =>
+            _last = _last.ContinueWith(t =>
             {
-                if (t.Status == TaskStatus.RanToCompletion) executor(t.Result);
+                if (_task.Status == TaskStatus.RanToCompletion) executor(_task.Result);
             });
             return this;
         }
 
         public IPromise<TResult> Catch(Action<Exception> executor)
         {
-            _task.ContinueWith(t =>
+            _last = _last.ContinueWith(t =>
             {
-                if (t.Status == TaskStatus.Faulted) executor(t.Exception);
+                if (_task.Status == TaskStatus.Faulted) executor(_task.Exception);
             });
             return this;
         }
 
         public IPromise<TResult> Finally(Action executor)
         {
-            _task.ContinueWith(t => executor());
+            _last = _last.ContinueWith(t => executor());
             return this;
         }
 
         public IPromise<TResult> TryCancel()
         {
-            _cancellationTokenSource.Cancel();
+            _cancellationTokenSource?.Cancel();
             return this;
         }
 

@@ -8,6 +8,7 @@ namespace RocketHelpers.Promises
     {
         private readonly TaskCompletionSource<object> _taskCompletionSource;
         private readonly Thread _thread;
+        private Task _last;
 
         private CancellationTokenSource _cancellationTokenSource;
 
@@ -22,6 +23,7 @@ namespace RocketHelpers.Promises
         private StaPromise(Action<CancellationToken> executor)
         {
             _taskCompletionSource = new TaskCompletionSource<object>();
+            _last = _taskCompletionSource.Task;
 
             _thread = new Thread(() =>
             {
@@ -33,6 +35,10 @@ namespace RocketHelpers.Promises
                     {
                         executor(_cancellationTokenSource.Token);
                         _taskCompletionSource.SetResult(null);
+                    }
+                    catch (OperationCanceledException e) when (e.CancellationToken == _cancellationTokenSource.Token)
+                    {
+                        _taskCompletionSource.SetCanceled();
                     }
                     catch (Exception e)
                     {
@@ -56,33 +62,33 @@ namespace RocketHelpers.Promises
 
         public IPromise Cancelled(Action executor)
         {
-            _taskCompletionSource.Task.ContinueWith(t =>
+            _last = _last.ContinueWith(t =>
             {
-                if (t.IsCanceled) executor();
+                if (_taskCompletionSource.Task.IsCanceled) executor();
             });
             return this;
         }
 
         public IPromise Catch(Action<Exception> executor)
         {
-            _taskCompletionSource.Task.ContinueWith(t =>
+            _last = _last.ContinueWith(t =>
             {
-                if (t.IsFaulted) executor(t.Exception);
+                if (_taskCompletionSource.Task.IsFaulted) executor(_taskCompletionSource.Task.Exception);
             });
             return this;
         }
 
         public IPromise Finally(Action executor)
         {
-            _taskCompletionSource.Task.ContinueWith(t => executor());
+            _last = _last.ContinueWith(t => executor());
             return this;
         }
 
         public IPromise Then(Action executor)
         {
-            _taskCompletionSource.Task.ContinueWith(t =>
+            _last = _last.ContinueWith(t =>
             {
-                if (t.Status == TaskStatus.RanToCompletion) executor();
+                if (_taskCompletionSource.Task.Status == TaskStatus.RanToCompletion) executor();
             });
             return this;
         }
