@@ -118,6 +118,22 @@ namespace RocketHelpers.Tests
             Assert.Equal(firstSucceeds, caught == null);
         }
 
+        [Theory]
+        [InlineData(0)]
+        [InlineData(2)]
+        public void AnyOfNoOrOnlyCancelledPromisesEndsCancelled(int count)
+        {
+            var promises = new IPromise[count];
+            for (var i = 0; i < count; i++) promises[i] = new InvokablePromise().TryCancel();
+            var cancelled = false;
+            var done = new ManualResetEventSlim();
+
+            Promise.Any(promises).Cancelled(() => cancelled = true).Finally(done.Set);
+
+            Assert.True(done.Wait(Timeout));
+            Assert.True(cancelled);
+        }
+
         [Fact]
         public void AllReachesThenWhenEveryPromiseSucceeded()
         {
@@ -135,6 +151,18 @@ namespace RocketHelpers.Tests
         }
 
         [Fact]
+        public void AllOfNoPromisesReachesThen()
+        {
+            var thenRan = false;
+            var done = new ManualResetEventSlim();
+
+            Promise.All(new IPromise[0]).Then(() => thenRan = true).Finally(done.Set);
+
+            Assert.True(done.Wait(Timeout));
+            Assert.True(thenRan);
+        }
+
+        [Fact]
         public void AllReachesCatchWithEachFailure()
         {
             Exception caught = null;
@@ -149,7 +177,7 @@ namespace RocketHelpers.Tests
                 .Catch(e => caught = e).Finally(done.Set);
 
             Assert.True(done.Wait(Timeout));
-            Assert.Equal(2, Assert.IsType<AggregateException>(caught).Flatten().InnerExceptions.Count);
+            Assert.Equal(2, Assert.IsType<AggregateException>(caught).InnerExceptions.Count);
         }
     }
 }

@@ -32,7 +32,7 @@ namespace RocketHelpers.Promises
         {
             _last = _last.ContinueWith(t =>
             {
-                if (_taskCompletionSource.Task.IsFaulted) executor(_taskCompletionSource.Task.Exception);
+                if (_taskCompletionSource.Task.IsFaulted) executor(_taskCompletionSource.Task.Exception.InnerException);
             });
             return this;
         }

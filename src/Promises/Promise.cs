@@ -83,6 +83,9 @@ namespace RocketHelpers.Promises
 
             IPromise firstCompleted = null;
 
+            var remaining = promises.Count();
+            if (remaining == 0) result.TryCancel();
+
             foreach (var promise in promises)
                 promise.Then(() =>
                     {
@@ -101,6 +104,10 @@ namespace RocketHelpers.Promises
                             firstCompleted = promise;
                             result.OnFailure(exception);
                         }
+                    })
+                    .Cancelled(() =>
+                    {
+                        if (Interlocked.Decrement(ref remaining) == 0) result.TryCancel();
                     });
 
             return result;
@@ -116,6 +123,7 @@ namespace RocketHelpers.Promises
 
             var totalCount = promises.Count();
             var remaining = totalCount;
+            if (totalCount == 0) result.OnSuccess();
 
             foreach (var promise in promises)
                 promise.Then(() => Interlocked.Increment(ref successCount))
