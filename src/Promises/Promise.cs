@@ -66,8 +66,8 @@ namespace RocketHelpers.Promises
 
         public override bool Equals(object obj)
         {
-            if (!(obj is Promise data)) return false;
-            return _promise.Equals(data._promise);
+            if (!(obj is Promise other)) return false;
+            return _promise.Equals(other._promise);
         }
 
 

@@ -78,8 +78,8 @@ namespace RocketHelpers.Promises
 
         public override bool Equals(object obj)
         {
-            if (!(obj is Promise<TResult> data)) return false;
-            return _task.Equals(data._task);
+            if (!(obj is Promise<TResult> other)) return false;
+            return _task.Equals(other._task);
         }
     }
 }
